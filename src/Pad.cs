@@ -23,7 +23,10 @@ namespace ControllerSupport
     /// <summary>
     /// Only DualSense and DualShock4 have HID implementations here.
     /// </summary>
-    public enum PadKind { None, DualSense, DualShock4, RazerNagaV2, SwitchPro }
+    public enum PadKind { None, DualSense, DualShock4, RazerNagaV2, SwitchPro, Xbox }
+
+    // The 20 button slots of PadState.Down, in the order Buttons and Hat fill them; Plugin.Map is indexed by them.
+    public enum Btn { A, B, X, Y, LB, RB, LT, RT, Back, Start, L3, R3, DUp, DDown, DLeft, DRight, Touch, Touch2, PS, Mute }
 
     // Adaptive trigger profiles, one per trigger, eleven bytes each.
     public class Feedback
@@ -111,6 +114,20 @@ namespace ControllerSupport
         public int TrigRMode = -1, TrigRP0, TrigRP1;
         public int TrigLMode = -1;
         public bool PlayerDotsExt;
+
+        /// <summary>
+        /// Back to "nothing known": battery -1 and trigger modes -1, everything else zero.
+        /// </summary>
+        public void Clear()
+        {
+            LX = LY = RX = RY = LT = RT = 0;
+            Array.Clear(Down, 0, Down.Length);
+            HasTouch = T0 = T1 = false;
+            T0X = T0Y = T1X = T1Y = TouchW = TouchH = 0;
+            Battery = -1; Diagnostic = null;
+            TrigRMode = TrigLMode = -1; TrigRP0 = TrigRP1 = 0;
+            PlayerDotsExt = false;
+        }
     }
 
     // Opens the first supported Sony pad among the HID devices and reads it on a background thread.
