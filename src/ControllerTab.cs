@@ -305,7 +305,7 @@ namespace ControllerSupport {
     // --- settings rows ---
 
     static float ry, rw;
-    const float SettingsHeight = 1140f;
+    const float SettingsHeight = 1280f;
 
     static void Header(string text) {
       ry += 8f;

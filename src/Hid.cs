@@ -127,14 +127,13 @@ namespace ControllerSupport
         }
 
         /// <summary>
-        /// Standard reflected CRC-32, but the five seed bytes are run through first, then n bytes
-        /// of data.
+        /// Standard reflected CRC-32, but the seed byte is run through first, then n bytes of data.
         /// </summary>
         public static uint Crc32Seeded(byte[] data, int n)
         {
             uint crc = 0xFFFFFFFFu;
-            // DualSense BT seed byte
-            uint[] seed = { 0, 0, 0, 0, 0xA2 };
+            // Bluetooth output seed byte
+            uint[] seed = { 0xA2 };
             foreach (uint s in seed)
             {
                 crc ^= s;
@@ -181,11 +180,8 @@ namespace ControllerSupport
         {
             // For a 78-byte report, the CRC covers bytes 0..73 and is stored in 74..77.
             int len = buf.Length - 4;
-            uint crc;
-            if (buf[0] == 0x31) // DualSense BT output
-                crc = Crc32Seeded(buf, len);
-            else // DS4 BT
-                crc = Crc32Plain(buf, len);
+            // DualSense (0x31) and DS4 (0x11) Bluetooth output both seed with 0xA2.
+            uint crc = Crc32Seeded(buf, len);
             // Little-endian: lowest byte first.
             buf[len] = (byte)crc;
             buf[len + 1] = (byte)(crc >> 8);

@@ -27,6 +27,7 @@ namespace ControllerSupport.Tests
             scene?.Invoke();
             beforeLoad?.Invoke();
             Host.Load();
+            Host.Frame(); // the runner's first frame resets its static pad state from earlier tests
         }
 
         public void Run(float seconds, Action each = null) => Host.Run(seconds, each);
