@@ -187,11 +187,11 @@ namespace ControllerSupport.Tests
             Input.SetButtonDown("Submit", true);
             Input.SetAxisRaw("Horizontal", 1f);
             rig.Until(() => m.inputOverride is PadSafeInput);
-            Assert.False(m.input.GetButtonDown("Submit"));
-            Assert.Equal(0f, m.input.GetAxisRaw("Horizontal"));
+            Assert.False(m.inputOverride.GetButtonDown("Submit"));
+            Assert.Equal(0f, m.inputOverride.GetAxisRaw("Horizontal"));
             rig.Until(() => !Runner.PadActive);
-            Assert.True(m.input.GetButtonDown("Submit"));
-            Assert.Equal(1f, m.input.GetAxisRaw("Horizontal"));
+            Assert.True(m.inputOverride.GetButtonDown("Submit"));
+            Assert.Equal(1f, m.inputOverride.GetAxisRaw("Horizontal"));
         }
     }
 }

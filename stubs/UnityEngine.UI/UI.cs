@@ -38,20 +38,7 @@ namespace UnityEngine.EventSystems
 
     public abstract class BaseInputModule : UIBehaviour
     {
-        BaseInput own;
-
         public BaseInput inputOverride { get; set; }
-
-        // What the module reads: the override, else a plain BaseInput on this GameObject.
-        public BaseInput input
-        {
-            get
-            {
-                if (inputOverride != null) return inputOverride;
-                if (own == null) own = gameObject.AddComponent<BaseInput>();
-                return own;
-            }
-        }
     }
 
     public class StandaloneInputModule : BaseInputModule { }

@@ -22,7 +22,7 @@ namespace UnityEngine
             doomed.Clear();
             // The clock keeps running from the engine's start, as Unity's unscaled time does.
             Time.unscaledTime = (float)clock.Elapsed.TotalSeconds;
-            Time.unscaledDeltaTime = Time.deltaTime = 0f;
+            Time.unscaledDeltaTime = 0f;
             Time.timeScale = 1f;
             Screen.width = 1920;
             Screen.height = 1080;
@@ -36,8 +36,6 @@ namespace UnityEngine
             float now = (float)clock.Elapsed.TotalSeconds;
             Time.unscaledDeltaTime = now - Time.unscaledTime;
             Time.unscaledTime = now;
-            Time.deltaTime = Time.unscaledDeltaTime * Time.timeScale;
-            Time.time += Time.deltaTime;
 
             var all = objects.OfType<MonoBehaviour>().ToArray();
             foreach (var b in all)
@@ -133,8 +131,6 @@ namespace UnityEngine
     {
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
     }
 

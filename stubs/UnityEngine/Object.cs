@@ -102,7 +102,6 @@ namespace UnityEngine
         bool on = true;
 
         public Transform transform { get; internal set; }
-        public bool activeSelf { get { return on; } }
         public bool activeInHierarchy { get { return on && (transform.up is null || transform.up.go.activeInHierarchy); } }
 
         public GameObject(string name, params Type[] components)
@@ -229,7 +228,6 @@ namespace UnityEngine
         internal Vector3 local;
 
         public Transform parent { get { return up; } set { SetParent(value, true); } }
-        public int childCount { get { return kids.Count; } }
         public Transform GetChild(int index) { return kids[index]; }
 
         public Vector3 position

@@ -264,6 +264,25 @@ API int HidD_GetFeature(intptr_t fd, uint8_t *b, int len)
     return ok;
 }
 
+// Declared by Hid.cs though the plug-in doesn't call them: the same device, through the same paths.
+static int wstr(intptr_t fd, uint16_t *s, int len, const char *text)
+{
+    pthread_mutex_lock(&mu);
+    int ok = ours(fd) && present() && len >= 2 * (int)strlen(text) + 2;
+    if (ok) { int i = 0; for (; text[i]; i++) s[i] = (uint8_t)text[i]; s[i] = 0; }
+    pthread_mutex_unlock(&mu);
+    return ok;
+}
+
+API int HidD_GetProductString(intptr_t fd, uint16_t *s, int len)
+{
+    return wstr(fd, s, len, kind == K_DS4 ? "Wireless Controller" : "DualSense Wireless Controller");
+}
+
+API int HidD_GetManufacturerString(intptr_t fd, uint16_t *s, int len) { return wstr(fd, s, len, "Sony Interactive Entertainment"); }
+API int HidD_GetInputReport(intptr_t fd, uint8_t *b, int len) { int r; return ReadFile(fd, b, len, &r, NULL); }
+API int HidD_SetOutputReport(intptr_t fd, const uint8_t *b, int len) { int w; return WriteFile(fd, b, len, &w, NULL); }
+
 // ---- setupapi ----
 
 typedef struct { int size; uint8_t guid[16]; int flags; uintptr_t reserved; } IfaceData;
