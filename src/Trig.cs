@@ -31,7 +31,7 @@ namespace ControllerSupport
         // Vibration at the given frequency from the start position to the end of travel.
         public static void Vibrate(byte[] block, int frequency, int amplitude, int start)
         {
-            if (Off(block, frequency) || Off(block, amplitude)) return;
+            if (Off(block, Math.Min(frequency, amplitude))) return;
             int s = Mathf.Clamp(Zone(start), 0, 9), a = Level(amplitude);
             int zones = 0; uint amps = 0;
             for (int z = s; z <= 9; z++) { zones |= 1 << z; amps |= (uint)(a - 1) << (3 * z); }
