@@ -76,6 +76,8 @@ namespace ControllerSupport
             try
             {
                 if (clip.loadState != AudioDataLoadState.Loaded) clip.LoadAudioData();
+                // A clip still loading in the background is not cached, so a later call converts it.
+                if (clip.loadState == AudioDataLoadState.Loading) return null;
                 int ch = clip.channels, n = clip.samples, hz = clip.frequency;
                 if (clip.loadState == AudioDataLoadState.Loaded && ch >= 1 && n > 0 && hz > 0)
                 {

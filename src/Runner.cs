@@ -747,7 +747,7 @@ namespace ControllerSupport {
                 Trig.Vibrate(fb.RightTrig, Mathf.RoundToInt(Mathf.Clamp(1f / interval, 5f, 40f)), (int)(255 * Mathf.Min(1f, t)), 0);
                 return;
             }
-            bool ready = g.roundInChamber == GunScript.RoundInChamber.None && !g.racked;
+            bool ready = g.roundInChamber != GunScript.RoundInChamber.None && !g.racked;
             if (!ready) { Trig.Weapon(fb.RightTrig, 40, 80, (int)(45 * t)); return; }
             // Ready to fire, by mode.
             if (heavy) { Trig.Weapon(fb.RightTrig, 70, 150, (int)(255 * t)); return; }

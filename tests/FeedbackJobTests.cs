@@ -112,7 +112,9 @@ namespace ControllerSupport.Tests
             g.safe = true;
             rig.Until(() => Tr(1, 5));
             g.safe = false;
-            rig.Until(() => Tr(0x25, 5));
+            rig.Until(() => Tr(0x25, 5) && Last(rig)[12] == 12);
+            g.roundInChamber = GunScript.RoundInChamber.Live;
+            rig.Until(() => Tr(0x25, 5) && Last(rig)[12] == 20);
             rig.Until(() => { g.Fire(); return Last(rig)[11] == 0x26 && Last(rig)[20] == 40; });
             Hold(b, "heavydrill");
             rig.Until(() => Tr(0x26, 5) && Last(rig)[20] == 22);
@@ -124,7 +126,7 @@ namespace ControllerSupport.Tests
         [Fact]
         public void J16_PadSpeakerPlaysWoundViewAlarm()
         {
-            // The wound view's loop and the hooked alarm sound play on the pad; they stop when the view closes or the pad drops.
+            // The wound view's loop (once its clip has loaded) and the hooked alarm sound play on the pad; they stop when the view closes or the pad drops.
             PlayerCamera cam = null;
             using var rig = new Rig("dualsense", new[] { "stall 3000" }, scene: () =>
             {
@@ -139,8 +141,12 @@ namespace ControllerSupport.Tests
                 src.loop = true;
                 cam.woundView.SetActive(true);
                 src.Play();
+                clip.loadState = AudioDataLoadState.Loading;
             });
             int Audio() => rig.Log.Count(l => l.StartsWith("audio "));
+            rig.Run(0.3f);
+            Assert.Equal(0, Audio());
+            cam.uiSounds[3].loadState = AudioDataLoadState.Loaded;
             rig.Until(() => Audio() > 0);
             Assert.Equal(0xAF, Last(rig)[1]);
             Assert.Equal(0x64, Last(rig)[6]);
