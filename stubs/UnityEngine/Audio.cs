@@ -15,13 +15,13 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int frequency { get; private set; }
         public float length { get { return (float)samples / frequency; } }
-        public AudioDataLoadState loadState { get; set; } // the host sets Loading to stand for a background load
+        public AudioDataLoadState loadState { get; set; } = AudioDataLoadState.Loaded; // the host sets Loading to stand for a background load
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             if (lengthSamples <= 0 || channels <= 0 || frequency <= 0)
                 throw new ArgumentException("AudioClip.Create needs positive length, channels and frequency");
-            var c = new AudioClip { channels = channels, samples = lengthSamples, frequency = frequency, loadState = AudioDataLoadState.Loaded };
+            var c = new AudioClip { channels = channels, samples = lengthSamples, frequency = frequency };
             c.name = name;
             c.data = new float[lengthSamples * channels];
             return c;
