@@ -390,11 +390,7 @@ API uint32_t MapVirtualKey(uint32_t code, uint32_t type)
 
 typedef struct { uint16_t left, right; } Vibration;
 
-static int xconnected(int i)
-{
-    int s = cur(NULL);
-    return i == 0 && kind == K_XBOX && s < nsteps && steps[s].type != S_GONE;
-}
+static int xconnected(int i) { return i == 0 && kind == K_XBOX && present(); }
 
 API int XInputGetState(int i, void *out)
 {
