@@ -26,7 +26,7 @@ namespace ControllerSupport.Tests
         }
 
         [Fact]
-        public void J12_LightbarShowsCharacterHealthSleepDeathAndEffects()
+        public void LightbarShowsCharacterHealthSleepDeathAndEffects()
         {
             // Menu colour of the selected character, then health green -> red-ish, asleep blue, dying flashes, dead dark red.
             using var rig = new Rig("dualsense", Idle, scene: () => { PlayerCamera.main = null; PreRunScript.characterSelected = 2; });
@@ -46,7 +46,7 @@ namespace ControllerSupport.Tests
         }
 
         [Fact]
-        public void J13_PlayerLightsShowEnergy()
+        public void PlayerLightsShowEnergy()
         {
             // Pattern 4 in menus, one dot per 20 energy in a run, blinking at one dot.
             using var rig = new Rig("dualsense", Idle, scene: () => PlayerCamera.main = null);
@@ -60,7 +60,7 @@ namespace ControllerSupport.Tests
         }
 
         [Fact]
-        public void J14_RumbleForHitsHeartbeatShotsToolsAndTest()
+        public void RumbleForHitsHeartbeatShotsToolsAndTest()
         {
             // Motor bytes (high r[3], low r[4]) for a hit, the dying heartbeat, two gun kinds, a drill and the test rumble.
             Body b = null;
@@ -95,7 +95,7 @@ namespace ControllerSupport.Tests
         }
 
         [Fact]
-        public void J15_AdaptiveTriggersLockShapeAndVibrate()
+        public void AdaptiveTriggersLockShapeAndVibrate()
         {
             // Trigger modes in the right (r[11]) and left (r[22]) blocks: locks, gun states, drill, test effect.
             Body b = null;
@@ -124,7 +124,7 @@ namespace ControllerSupport.Tests
         }
 
         [Fact]
-        public void J16_PadSpeakerPlaysWoundViewAlarm()
+        public void PadSpeakerPlaysWoundViewAlarm()
         {
             // The wound view's loop (once its clip has loaded) and the hooked alarm sound play on the pad; they stop when the view closes or the pad drops.
             PlayerCamera cam = null;
@@ -164,7 +164,7 @@ namespace ControllerSupport.Tests
         }
 
         [Fact]
-        public void J18_OutputReportLayoutsResendAndRelease()
+        public void OutputReportLayoutsResendAndRelease()
         {
             // Header, length, motors, colour and CRC of the four report kinds; steady resend every 2 s; release on close.
             foreach (var (kind, bt) in new[] { ("dualsense", false), ("dualsense", true), ("ds4", false), ("ds4", true) })

@@ -26,7 +26,7 @@ namespace ControllerSupport.Tests
 
         // A DualSense on USB: feature 5, output reports, banner, battery logged once, banner again on a new title screen.
         [Fact]
-        public void J2_ConnectAPlayStationPad()
+        public void ConnectAPlayStationPad()
         {
             using var rig = new Rig("dualsense", new[] { DS(4000) });
             rig.Until(() => rig.Texts.Contains("DualSense (USB) connected") && rig.Output.Contains("DualSense (USB) battery about 85%."));
@@ -41,7 +41,7 @@ namespace ControllerSupport.Tests
 
         // An XInput pad: banner, A/RT/left stick send jump, attack and right; test rumble reaches XInputSetState.
         [Fact]
-        public void J3_ConnectAnXboxPad()
+        public void ConnectAnXboxPad()
         {
             using var rig = new Rig("xbox", new[] { "200 0 0 0 0 0 0 0", "300 1000 0 255 32767 0 0 0", "3000 0 0 0 0 0 0 0" }, scene: () => Host.Player());
             rig.Until(() => rig.Log.Contains("key 20 up"));
@@ -54,7 +54,7 @@ namespace ControllerSupport.Tests
 
         // Unplug mid-run: banner, pause, held key released, found again after ~1 s; a stall drops it too (no second toggle).
         [Fact]
-        public void J4_DisconnectAndReconnect()
+        public void DisconnectAndReconnect()
         {
             using var rig = new Rig("dualsense", new[] { DS(500, r => r[8] = 0x28), "gone 200", DS(1000), "stall 2000", DS(2000) }, scene: () => Host.Player());
             rig.Until(() => rig.Texts.Contains("DualSense (USB) disconnected"));
@@ -72,7 +72,7 @@ namespace ControllerSupport.Tests
 
         // Buttons and L2/R2 send their binds, R2 only past the threshold; speed cycle steps; a shared key waits for both.
         [Fact]
-        public void J5_ButtonsSendBinds()
+        public void ButtonsSendBinds()
         {
             Action<byte[]> hatUp = r => r[8] = 0;
             using var rig = new Rig("dualsense", new[] {
@@ -95,7 +95,7 @@ namespace ControllerSupport.Tests
 
         // Cross clicks in a menu; held keys are released on focus loss and when support is turned off.
         [Fact]
-        public void J5_MenuClickAndReleaseOnFocusLossOrOff()
+        public void MenuClickAndReleaseOnFocusLossOrOff()
         {
             using var rig = new Rig("dualsense", new[] { DS(200, r => r[8] = 0x28), DS(200), DS(3000, r => r[9] = 0x20) }, scene: () => Host.Player());
             PauseHandler.paused = true;
@@ -111,7 +111,7 @@ namespace ControllerSupport.Tests
 
         // Left stick holds D/W; right stick moves the cursor, slower while precise, clamped, inverted Y when set.
         [Fact]
-        public void J6_Sticks()
+        public void Sticks()
         {
             using var rig = new Rig("dualsense", new[] {
                 DS(250, r => { r[1] = r[3] = 0xFF; r[2] = r[4] = 0; }), DS(250, r => r[3] = 0xFF),
@@ -148,7 +148,7 @@ namespace ControllerSupport.Tests
 
         // Slide moves the cursor; only a short still tap clicks; press clicks left/right by fingers; two fingers scroll, inverted when set.
         [Fact]
-        public void J7_Touchpad()
+        public void Touchpad()
         {
             using var rig = new Rig("dualsense", new[] {
                 DS(70, r => Finger(r, 33, 500, 500)), DS(70, r => Finger(r, 33, 600, 500)), DS(150), Touch(400, 300), DS(150),
@@ -163,7 +163,7 @@ namespace ControllerSupport.Tests
 
         // D-pad left/right on course select change the course by -1/+1 and send no key.
         [Fact]
-        public void J9_CourseSelect()
+        public void CourseSelect()
         {
             TutorialHandler t = null;
             using var rig = new Rig("dualsense", new[] { DS(150, r => r[8] = 6), DS(150), DS(150, r => r[8] = 2), DS(150), DS(150, r => r[8] = 2), DS(500) }, scene: () =>
@@ -180,7 +180,7 @@ namespace ControllerSupport.Tests
 
         // The input module gets a PadSafeInput that hides buttons and axes only while a pad is active.
         [Fact]
-        public void J10_UINavigationGuard()
+        public void UINavigationGuard()
         {
             StandaloneInputModule m = null;
             using var rig = new Rig("dualsense", new[] { DS(800) }, scene: () => m = new GameObject("Events").AddComponent<StandaloneInputModule>());

@@ -8,7 +8,7 @@ namespace ControllerSupport.Tests
     public class JobTests
     {
         [Fact]
-        public void J1_LoadBindsSettingsHooksAndStartsTheRunner()
+        public void LoadBindsSettingsHooksAndStartsTheRunner()
         {
             using var rig = new Rig("none", new string[0]);
             rig.Run(0.1f);

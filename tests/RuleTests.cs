@@ -37,7 +37,7 @@ namespace ControllerSupport.Tests
         [InlineData(2, 22, 100, 200, "2680030000401200001600")]
         [InlineData(2, 22, 0, 0, "0500000000000000000000")]
         [InlineData(2, 0, 100, 0, "0500000000000000000000")]
-        public void J15_TriggerEffectRules(int kind, int a, int b, int c, string hex)
+        public void TriggerEffectRules(int kind, int a, int b, int c, string hex)
         {
             var blk = Enumerable.Repeat((byte)0xEE, 11).ToArray();
             if (kind == 0) Trig.Resist(blk, a, b); else if (kind == 1) Trig.Weapon(blk, a, b, c); else Trig.Vibrate(blk, a, b, c);

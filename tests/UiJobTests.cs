@@ -11,7 +11,7 @@ namespace ControllerSupport.Tests
     public class UiJobTests
     {
         [Fact]
-        public void J8_BandageMinigame()
+        public void BandageMinigame()
         {
             // Opening the minigame lets go of D; the stick puts the cursor on the circle, grabs when the roll meets the hand, lets go at centre.
             MinigameBase mg = null;
@@ -37,7 +37,7 @@ namespace ControllerSupport.Tests
         }
 
         [Fact]
-        public void J11_ContentWarningNamesThePadButton()
+        public void ContentWarningNamesThePadButton()
         {
             // "LMB" reads "Cross" / "A" while the pad is connected, and comes back once it is gone.
             foreach (var (kind, line, word) in new[] { ("dualsense", Rig.DS(800), "Cross"), ("xbox", "800 0 0 0 0 0 0 0", "A") })
@@ -72,7 +72,7 @@ namespace ControllerSupport.Tests
         }
 
         [Fact]
-        public void J17_ControllerTab()
+        public void ControllerTabPage()
         {
             // The tab is added and respaced; it opens the page over the game's rows, its buttons change and save settings; a game tab closes it.
             SettingsMenu menu = null;
@@ -121,7 +121,7 @@ namespace ControllerSupport.Tests
         }
 
         [Fact]
-        public void J19_Banners()
+        public void Banners()
         {
             // The connect banner shows, fades out after its hold, and the disconnect one follows; none when banners are off.
             using (var rig = new Rig("dualsense", new[] { Rig.DS(3800) }))
