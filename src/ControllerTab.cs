@@ -539,8 +539,8 @@ namespace ControllerSupport {
       bool xbox = k == PadKind.Xbox;
       TriggerIcon(12f, xbox ? "xb_lt" : "ps_l2", on ? st.LT : 0f, ex);
       TriggerIcon(52f, xbox ? "xb_rt" : "ps_r2", on ? st.RT : 0f, ex);
-      Img(C(19.6f, 10.8f, 6.5f), xbox ? "xb_lb" : "ps_l1", on && st.Down[4] ? Accent : ex);
-      Img(C(44.4f, 10.8f, 6.5f), xbox ? "xb_rb" : "ps_r1", on && st.Down[5] ? Accent : ex);
+      Img(C(19.6f, 10.8f, 6.5f), xbox ? "xb_lb" : "ps_l1", on && st.Down[(int)Btn.LB] ? Accent : ex);
+      Img(C(44.4f, 10.8f, 6.5f), xbox ? "xb_rb" : "ps_r1", on && st.Down[(int)Btn.RB] ? Accent : ex);
       // Body picture for the pad kind.
       if (xbox) Img(new Rect(ox + 1.4667001f * sc, oy + 8.5f * sc, 49.1f * sc, 34f * sc), "body_xbox", body);
       else if (k == PadKind.DualShock4) Img(new Rect(ox + 1.3499999f * sc, oy + 9.4667f * sc, 49.3f * sc, 31.15f * sc), "body_ps4", body);

@@ -319,33 +319,33 @@ namespace ControllerSupport
         // D-pad hat: 0 up, then clockwise in eighths; anything above 7 is released.
         protected static void Hat(PadState s, int hat)
         {
-            // Diagonals set two directions: hat 1 sets Down[12] and Down[15], up and right.
-            s.Down[12] = hat == 0 || hat == 1 || hat == 7;
-            s.Down[15] = hat == 1 || hat == 2 || hat == 3;
-            s.Down[13] = hat == 3 || hat == 4 || hat == 5;
-            s.Down[14] = hat == 5 || hat == 6 || hat == 7;
+            // Diagonals set two directions: hat 1 sets DUp and DRight.
+            s.Down[(int)Btn.DUp] = hat == 0 || hat == 1 || hat == 7;
+            s.Down[(int)Btn.DRight] = hat == 1 || hat == 2 || hat == 3;
+            s.Down[(int)Btn.DDown] = hat == 3 || hat == 4 || hat == 5;
+            s.Down[(int)Btn.DLeft] = hat == 5 || hat == 6 || hat == 7;
         }
 
         /// <summary>
-        /// Indices 6, 7 and 17 of Down are never set here.
+        /// LT, RT and Touch2 are never set here.
         /// </summary>
         protected static void Buttons(PadState s, byte b0, byte b1, byte b2)
         {
             // The low nibble of b0 is the hat; its high four bits are face buttons.
             Hat(s, b0 & 15);
-            s.Down[2] = (b0 & 16) != 0;
-            s.Down[0] = (b0 & 32) != 0;
-            s.Down[1] = (b0 & 64) != 0;
-            s.Down[3] = (b0 & 128) != 0;
-            s.Down[4] = (b1 & 1) != 0;
-            s.Down[5] = (b1 & 2) != 0;
-            s.Down[8] = (b1 & 16) != 0;
-            s.Down[9] = (b1 & 32) != 0;
-            s.Down[10] = (b1 & 64) != 0;
-            s.Down[11] = (b1 & 128) != 0;
-            s.Down[18] = (b2 & 1) != 0;
-            s.Down[16] = (b2 & 2) != 0;
-            s.Down[19] = (b2 & 4) != 0;
+            s.Down[(int)Btn.X] = (b0 & 16) != 0;
+            s.Down[(int)Btn.A] = (b0 & 32) != 0;
+            s.Down[(int)Btn.B] = (b0 & 64) != 0;
+            s.Down[(int)Btn.Y] = (b0 & 128) != 0;
+            s.Down[(int)Btn.LB] = (b1 & 1) != 0;
+            s.Down[(int)Btn.RB] = (b1 & 2) != 0;
+            s.Down[(int)Btn.Back] = (b1 & 16) != 0;
+            s.Down[(int)Btn.Start] = (b1 & 32) != 0;
+            s.Down[(int)Btn.L3] = (b1 & 64) != 0;
+            s.Down[(int)Btn.R3] = (b1 & 128) != 0;
+            s.Down[(int)Btn.PS] = (b2 & 1) != 0;
+            s.Down[(int)Btn.Touch] = (b2 & 2) != 0;
+            s.Down[(int)Btn.Mute] = (b2 & 4) != 0;
         }
 
         // Reads the two touchpad contacts.
@@ -509,7 +509,7 @@ namespace ControllerSupport
         private static void Basic(PadState s, byte[] d, int o)
         {
             s.LX = Axis(d[o]); s.LY = -Axis(d[o + 1]); s.RX = Axis(d[o + 2]); s.RY = -Axis(d[o + 3]);
-            // Only the low two bits of the third byte are kept, so Down[19] is never set by this
+            // Only the low two bits of the third byte are kept, so Mute is never set by this
             // pad.
             Buttons(s, d[o + 4], d[o + 5], (byte)(d[o + 6] & 3));
             s.LT = d[o + 7] / 255f; s.RT = d[o + 8] / 255f;

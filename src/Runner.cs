@@ -159,7 +159,7 @@ namespace ControllerSupport {
 
         string ActionFor(int i) {
             // In menus the confirm button clicks the mouse.
-            if (i == 0 && Plugin.MenuSelect.Value && InMenu()) return "leftclick";
+            if (i == (int)Btn.A && Plugin.MenuSelect.Value && InMenu()) return "leftclick";
             // On course select, d-pad left and right are handled by CourseNav and send no key.
             if ((i == DpadLeft || i == DpadRight) && CourseSelect() != null) return "none";
             return Plugin.Map[i].Value;
