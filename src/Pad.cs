@@ -143,7 +143,7 @@ namespace ControllerSupport
         protected SafeFileHandle rh, wh;
         protected bool bt;
         protected int inLen, outLen, featLen;
-        private System.Threading.Thread thread;
+        private Thread thread;
         /// <summary>
         /// Cleared by a failed read or write, a stalled stream, or Close; nothing sets it back to
         /// true.
@@ -239,7 +239,7 @@ namespace ControllerSupport
             while (alive)
             {
                 int n; bool ok;
-                try { int r; ok = Hid.ReadFile(rh, tmp, inLen, out r, IntPtr.Zero); n = r; }
+                try { ok = Hid.ReadFile(rh, tmp, inLen, out n, IntPtr.Zero); }
                 catch (Exception) { ok = false; n = 0; }
                 // A failed or empty read, including one cancelled by Close, ends the thread and
                 // marks the pad dead.

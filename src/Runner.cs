@@ -306,12 +306,12 @@ namespace ControllerSupport {
 
         void TrackInput() {
             float now = Time.unscaledTime;
-            bool pad0 = state.T0 || state.T1;
-            for (int i = 0; i < ButtonCount && !pad0; i++) pad0 = state.Down[i];
+            bool padUsed = state.T0 || state.T1;
+            for (int i = 0; i < ButtonCount && !padUsed; i++) padUsed = state.Down[i];
             float dz = Plugin.Deadzone.Value;
-            if (!pad0) pad0 = Mathf.Abs(state.LX) > dz || Mathf.Abs(state.LY) > dz || Mathf.Abs(state.RX) > dz || Mathf.Abs(state.RY) > dz ||
-                              state.LT > 0.2f || state.RT > 0.2f;
-            if (pad0) lastPadAt = now;
+            if (!padUsed) padUsed = Mathf.Abs(state.LX) > dz || Mathf.Abs(state.LY) > dz || Mathf.Abs(state.RX) > dz || Mathf.Abs(state.RY) > dz ||
+                                    state.LT > 0.2f || state.RT > 0.2f;
+            if (padUsed) lastPadAt = now;
 
             Vector3 mouse = Input.mousePosition;
             Vector3 diff = mouse - lastMouse;
@@ -321,7 +321,7 @@ namespace ControllerSupport {
             lastMouse = mouse;
             // Synthetic keys also show up as key presses, so a key counts as keyboard use only
             // while the pad holds nothing and has been idle for 0.3 s.
-            if (Input.anyKeyDown && !pad0 && holds.Count == 0 && now - lastPadAt > 0.3f) lastKbmAt = now;
+            if (Input.anyKeyDown && !padUsed && holds.Count == 0 && now - lastPadAt > 0.3f) lastKbmAt = now;
         }
 
         // The new-run warning names the mouse button; with a pad it names the
