@@ -106,7 +106,7 @@ namespace UnityEngine
             {
                 foreach (var b in g.GetComponentsInChildren<Behaviour>(true)) if (b.Running) Send(b, "OnDisable");
                 if (g.destroyed) return;
-                g.transform.up?.kids.Remove(g.transform);
+                g.transform.parentTransform?.kids.Remove(g.transform);
                 Mark(g);
             }
             else if (o is Transform) Debug.LogError("Destroying the Transform component is not permitted.");

@@ -55,7 +55,7 @@ namespace UnityEngine
             foreach (var o in map.Values) Repoint(o, map);
             var t = copy.transform;
             Vector3 world = src.transform.position;
-            t.up = parent;
+            t.parentTransform = parent;
             parent?.kids.Add(t);
             if (worldPositionStays || parent is null) t.position = world;
             Engine.Wake(copy);
@@ -76,12 +76,12 @@ namespace UnityEngine
                 c.comps.Add(n);
                 n.go = c;
                 if (n is Behaviour b) b.awoken = b.started = false;
-                if (n is Transform t) { c.transform = t; t.kids = new List<Transform>(); t.up = null; }
+                if (n is Transform t) { c.transform = t; t.kids = new List<Transform>(); t.parentTransform = null; }
             }
             foreach (var kid in g.transform.kids)
             {
                 var kt = Clone(kid.go, map).transform;
-                kt.up = c.transform;
+                kt.parentTransform = c.transform;
                 c.transform.kids.Add(kt);
             }
             return c;
@@ -102,7 +102,7 @@ namespace UnityEngine
         bool on = true;
 
         public Transform transform { get; internal set; }
-        public bool activeInHierarchy { get { return on && (transform.up is null || transform.up.go.activeInHierarchy); } }
+        public bool activeInHierarchy { get { return on && (transform.parentTransform is null || transform.parentTransform.go.activeInHierarchy); } }
 
         public GameObject(string name, params Type[] components)
         {
@@ -128,11 +128,11 @@ namespace UnityEngine
                 // A RectTransform takes the plain Transform's place.
                 var old = transform;
                 var nt = (Transform)Activator.CreateInstance(type, true);
-                nt.up = old.up;
+                nt.parentTransform = old.parentTransform;
                 nt.kids = old.kids;
                 nt.local = old.local;
-                foreach (var k in nt.kids) k.up = nt;
-                if (old.up is Transform p) p.kids[p.kids.IndexOf(old)] = nt;
+                foreach (var k in nt.kids) k.parentTransform = nt;
+                if (old.parentTransform is Transform p) p.kids[p.kids.IndexOf(old)] = nt;
                 comps.Remove(old);
                 old.destroyed = true;
                 Attach(nt);
@@ -179,7 +179,7 @@ namespace UnityEngine
 
         public T GetComponentInParent<T>()
         {
-            for (var t = transform; !(t is null); t = t.up)
+            for (var t = transform; !(t is null); t = t.parentTransform)
             {
                 if (!t.go.activeInHierarchy) continue;
                 var c = t.go.GetComponent<T>();
@@ -223,27 +223,27 @@ namespace UnityEngine
     // No rotation or scale: the world position is the sum of the local positions up the chain.
     public class Transform : Component
     {
-        internal Transform up;
+        internal Transform parentTransform;
         internal List<Transform> kids = new List<Transform>();
         internal Vector3 local;
 
-        public Transform parent { get { return up; } set { SetParent(value, true); } }
+        public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
         public Transform GetChild(int index) { return kids[index]; }
 
         public Vector3 position
         {
-            get { return up is null ? local : up.position + local; }
-            set { local = up is null ? value : value - up.position; }
+            get { return parentTransform is null ? local : parentTransform.position + local; }
+            set { local = parentTransform is null ? value : value - parentTransform.position; }
         }
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (ReferenceEquals(p, up)) return;
+            if (ReferenceEquals(p, parentTransform)) return;
             Vector3 world = position;
             Engine.Change(go, () =>
             {
-                up?.kids.Remove(this);
-                up = p;
+                parentTransform?.kids.Remove(this);
+                parentTransform = p;
                 p?.kids.Add(this);
             });
             if (worldPositionStays) position = world;

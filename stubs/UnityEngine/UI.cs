@@ -16,7 +16,7 @@ namespace UnityEngine
             get
             {
                 Canvas top = this;
-                for (var t = transform.up; !(t is null); t = t.up)
+                for (var t = transform.parentTransform; !(t is null); t = t.parentTransform)
                 {
                     var c = t.go.GetComponent<Canvas>();
                     if (!(c is null)) top = c;
